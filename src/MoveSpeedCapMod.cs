@@ -72,7 +72,7 @@ namespace MoveSpeedCapMod
                 list.Gap(12f);
                 if (list.ButtonText("MoveSpeedCap_ResetDefault".Translate()))
                 {
-                    settings.maxCellsPerTick = 10f;
+                    settings.maxCellsPerTick = 100f;
                 }
             }
 
