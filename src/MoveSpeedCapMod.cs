@@ -62,7 +62,7 @@ namespace MoveSpeedCapMod
             if (settings.enableMod)
             {
                 list.Gap(12f);
-                list.Label(("MoveSpeedCap_MaxCellsPerTick".Translate() + $": {settings.maxCellsPerTick:F0}"));
+                list.Label("MoveSpeedCap_MaxCellsPerTick".Translate() + $": {settings.maxCellsPerTick:F0}");
                 // The slider keeps the limit between 1 and 300, so the integer cast in the postfix
                 // always yields at least 1 step.
                 settings.maxCellsPerTick = list.Slider(settings.maxCellsPerTick, 1f, 300f);
