@@ -28,9 +28,8 @@ namespace MoveSpeedCapMod
         public override void ExposeData()
         {
             base.ExposeData();
-            const bool forceSave = false;
-            Scribe_Values.Look(ref enableMod, "enableMod", true, forceSave);
-            Scribe_Values.Look(ref maxCellsPerTick, "maxCellsPerTick", 100f, forceSave);
+            Scribe_Values.Look(ref enableMod, "enableMod", true);
+            Scribe_Values.Look(ref maxCellsPerTick, "maxCellsPerTick", 100f);
         }
     }
 
